@@ -152,7 +152,7 @@ public static class StaticWallpaperRenderer
         }
     }
 
-    private static string PreviousWallpaperBackupPath(string stateRoot)
+    internal static string PreviousWallpaperBackupPath(string stateRoot)
     {
         return Path.Combine(stateRoot, "previous-windows-wallpaper.json");
     }
