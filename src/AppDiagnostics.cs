@@ -86,9 +86,10 @@ public static class AppDiagnostics
     public static void WriteSelfTestReport()
     {
         var webRoot = ConfigStore.WebRoot;
-        var config = new ConfigStore(webRoot).Read();
+        var store = new ConfigStore(webRoot);
+        var config = store.Read();
         var screens = ScreenInventory.GetUsableScreens();
-        var slots = ScreenSlotResolver.ResolveSlots(screens.Select(screen => screen.Bounds).ToArray(), new ConfigStore(webRoot).ReadScreenOrder());
+        var slots = ScreenSlotResolver.ResolveSlots(screens.Select(screen => screen.Bounds).ToArray(), store.ReadScreenOrder());
         var lines = new List<string>();
         var passed = true;
         void Check(string name, bool ok, string detail)
@@ -99,7 +100,7 @@ public static class AppDiagnostics
 
         var textThemes = CountThemes(config, "textThemes");
         var colorThemes = CountThemes(config, "colorThemes");
-        Check("config", textThemes > 0 && colorThemes > 0, $"{Path.Combine(webRoot, "config.json")} textThemes={textThemes} colorThemes={colorThemes}");
+        Check("config", textThemes > 0 && colorThemes > 0, $"{store.ConfigPath} textThemes={textThemes} colorThemes={colorThemes}");
         Check("screens", screens.Length > 0, ScreenInventory.Describe(screens));
         Check(
             "slots",
