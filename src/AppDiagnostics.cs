@@ -104,7 +104,7 @@ public static class AppDiagnostics
         Check("screens", screens.Length > 0, ScreenInventory.Describe(screens));
         Check(
             "slots",
-            slots.Count == screens.Length && slots.Distinct().Count() == slots.Count && slots.All(slot => slot is >= 1 and <= 3),
+            slots.Count == screens.Length && slots.Distinct().Count() == slots.Count && slots.All(slot => slot is >= 1 and <= ScreenInventory.MaxManagedScreens),
             string.Join(",", slots));
         try
         {

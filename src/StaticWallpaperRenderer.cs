@@ -249,7 +249,7 @@ public static class StaticWallpaperRenderer
             // throws and is caught below; an empty result falls back to the stored order.
             var configuredOrder = config["defaults"]?["screenOrder"]?.AsArray()?
                 .Select(item => item?.GetValue<int>() ?? 0)
-                .Where(item => item >= 1 && item <= 3)
+                .Where(item => item >= 1 && item <= ScreenInventory.MaxManagedScreens)
                 .Distinct()
                 .ToArray();
 
